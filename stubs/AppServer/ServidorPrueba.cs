@@ -9,7 +9,8 @@ using KNmFbl1nBD.ServiceReference;
 
 namespace AppServer
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession)]
+    // Mono's WCF hides a FaultException's message from the client unless exception details are sent.
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, IncludeExceptionDetailInFaults = true)]
     public class ServidorPrueba : IServerBridgeWCF
     {
         public static string g_usuario = "usuario";
