@@ -23,8 +23,9 @@ namespace KNmFbl1nBD
     /// <summary>
     /// COM-visible implementation of both the custom bridge calls and the Midas IAppServer
     /// interface. Every call goes through one WCF channel with a required service session.
-    /// Data-provider calls other than AS_Execute try to recover once from a lost connection, and
-    /// all failures reach the client as COMException.
+    /// Data-provider calls other than AS_Execute try to recover once from a lost connection;
+    /// AS_ApplyUpdates and EjecutarSQL reconnect but are not sent again, because the server may
+    /// already have run them. All failures reach the client as COMException.
     /// </summary>
     [System.Runtime.InteropServices.ComVisible(true)]
     [System.Runtime.InteropServices.ClassInterface(System.Runtime.InteropServices.ClassInterfaceType.AutoDual)]
@@ -52,7 +53,7 @@ namespace KNmFbl1nBD
                 object vData = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
 
                 // A null result is returned as DBNull, so the COM client receives a database null
-                // instead of an empty variant. The retry paths below keep the same mapping.
+                // instead of an empty variant.
                 if (vData == null)
                 {
                     return DBNull.Value;
@@ -65,27 +66,15 @@ namespace KNmFbl1nBD
             }
             catch (System.ServiceModel.CommunicationException ex)
             {
-                // A lost connection gets exactly one reconnect, login and retry. An exception
-                // thrown by the retry is not caught here and reaches the COM caller unwrapped.
+                // A lost connection gets one reconnect and login, but the delta is not sent again:
+                // the server may already have applied it. The caller gets the error instead.
                 InicializaServer();
-                object vData = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-
-                if (vData == null)
-                {
-                    return DBNull.Value;
-                }
-                return vData;
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
             }
             catch (TimeoutException ex)
             {
                 InicializaServer();
-                object vData = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-
-                if (vData == null)
-                {
-                    return DBNull.Value;
-                }
-                return vData;
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -493,21 +482,15 @@ namespace KNmFbl1nBD
             }
             catch (System.ServiceModel.CommunicationException ex)
             {
+                // The statement is not sent again after the reconnect, because the server may
+                // already have run it.
                 InicializaServer();
-                Object[] vdata_in = (Object[])pDataIN;
-                Object[] vdata_Out;
-                int vReturn = com.EjecutarSQL(vdata_in, out vdata_Out, out pStError);
-                pDataOUT = vdata_Out;
-                return vReturn;
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (TimeoutException ex)
             {
                 InicializaServer();
-                Object[] vdata_in = (Object[])pDataIN;
-                Object[] vdata_Out;
-                int vReturn = com.EjecutarSQL(vdata_in, out vdata_Out, out pStError);
-                pDataOUT = vdata_Out;
-                return vReturn;
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

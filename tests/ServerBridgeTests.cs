@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
+using System.Text;
 using AppServer;
 using KNmFbl1nBD;
 using Xunit;
@@ -34,6 +35,35 @@ namespace KNmFbl1nBD.Tests
         public void Dispose()
         {
             g_host.Abort();
+        }
+
+        /// <summary>
+        /// Passes the stand-in's lines on, and drops the connection of the first call of one
+        /// operation as soon as the server receives it, so the server still runs it but no reply
+        /// reaches the bridge.
+        /// </summary>
+        private class Cortador : TextWriter
+        {
+            private TextWriter g_destino;
+            private string g_operacion;
+
+            public Cortador(TextWriter pDestino, string pOperacion)
+            {
+                g_destino = pDestino;
+                g_operacion = pOperacion;
+            }
+
+            public override Encoding Encoding { get { return g_destino.Encoding; } }
+
+            public override void WriteLine(string value)
+            {
+                g_destino.WriteLine(value);
+                if (g_operacion != null && value.StartsWith(g_operacion + " "))
+                {
+                    g_operacion = null;
+                    OperationContext.Current.Channel.Abort();
+                }
+            }
         }
 
         private ServerBridge Bridge()
@@ -150,6 +180,18 @@ namespace KNmFbl1nBD.Tests
             object vOut;
             COMException vFalla = Assert.Throws<COMException>(() => vBridge.Generic(new object[] { 1 }, out vOut));
             Assert.Contains("El tiempo de inactividad ha sido superado", vFalla.Message);
+
+            // A write whose reply is lost after the server ran it is reported, not sent again.
+            vBridge = Conectado();
+            Console.SetOut(TextWriter.Synchronized(new Cortador(g_recibido, "AS_ApplyUpdates")));
+            Assert.Throws<COMException>(() => vBridge.AS_ApplyUpdates("una_vez", vDelta, 0, out vCuenta, ref vOwner));
+            Assert.Single((object[])vBridge.AS_GetRecords("una_vez", -1, out vCuenta, 0, "", ref vParams, ref vOwner));
+
+            Console.SetOut(TextWriter.Synchronized(new Cortador(g_recibido, "EjecutarSQL")));
+            g_recibido.GetStringBuilder().Clear();
+            string vError;
+            Assert.Throws<COMException>(() => vBridge.EjecutarSQL(new object[] { "UPDATE t SET n = n + 1" }, out vOut, out vError));
+            Assert.Single(g_recibido.ToString().Split('\n'), l => l.StartsWith("EjecutarSQL "));
         }
 
         [Fact]
