@@ -286,13 +286,13 @@ namespace KNmFbl1nBD
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException ex)
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (Exception ex)
             {
@@ -506,10 +506,10 @@ namespace KNmFbl1nBD
             // method.
             Set_Appserver(g_valueA, g_valueB);
             // Logs in again with the request saved by the last successful-path ProgramLogin call,
-            // because the new channel belongs to a new service session. A return value of 1 is
-            // treated as a failed login and raised as a COM error. A communication failure or
-            // timeout inside ProgramLogin returns 0, so this check lets it through and the
-            // caller's single retry then runs on the new channel.
+            // because the new channel belongs to a new service session. A return value of 1, which
+            // ProgramLogin also gives on a communication failure or timeout, is treated as a
+            // failed login and raised as a COM error, so no retry runs on a session that never
+            // logged in.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new System.Runtime.InteropServices.COMException(g_Txterror);
@@ -517,13 +517,16 @@ namespace KNmFbl1nBD
         }
         /// <summary>
         /// Both values are kept so InicializaServer can rebuild the channel later with the same
-        /// endpoint. Each call replaces the channel with a new one and does not close the one it
-        /// replaces.
+        /// endpoint. Each call aborts the channel it replaces, which ends that channel's session.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+            {
+                ((System.ServiceModel.IClientChannel)com).Abort();
+            }
             KactusDiscovery.ServiceWrapper<IServerBridgeWCF> vWrapper = new KactusDiscovery.ServiceWrapper<IServerBridgeWCF>(valueA, valueB);
             com = vWrapper.Channel;
         }
