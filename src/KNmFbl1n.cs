@@ -37,8 +37,8 @@ namespace KNmFbl1nBD
         private Object g_data_in;
         private Object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_servicio;
 
         /// <summary>
         /// Spanish user-facing text shown when the server is unreachable or the call times out. It
@@ -504,7 +504,7 @@ namespace KNmFbl1nBD
             // Rebuilds the channel from the endpoint values saved by the last Set_Appserver call,
             // so Set_Appserver must have run at least once before any retry path can reach this
             // method.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_servicio);
             // Logs in again with the request saved by the last successful-path ProgramLogin call,
             // because the new channel belongs to a new service session. A return value of 1, which
             // ProgramLogin also gives on a communication failure or timeout, is treated as a
@@ -521,8 +521,8 @@ namespace KNmFbl1nBD
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = valueA;
+            g_servicio = valueB;
             if (com != null)
             {
                 ((System.ServiceModel.IClientChannel)com).Abort();

@@ -7,16 +7,16 @@ using System.ServiceModel.Description;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Opens a WCF channel to the application server at net.tcp://{valueA}/{valueB}, where valueA
-    /// is the server's host and port and valueB the service's name.
+    /// Opens a WCF channel to the application server at net.tcp://{pServidor}/{pServicio}, where
+    /// pServidor is the server's host and port and pServicio the service's name.
     /// </summary>
     public class ServiceWrapper<T>
     {
         private ChannelFactory<T> g_factory;
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string pServidor, string pServicio)
         {
-            g_factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + valueA + "/" + valueB));
+            g_factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + pServidor + "/" + pServicio));
             SerializadorConTipos.Aplicar(g_factory.Endpoint);
         }
 
