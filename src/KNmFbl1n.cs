@@ -420,8 +420,7 @@ namespace KNmFbl1nBD
                 // The input must be an object[], because a different type fails the cast and is
                 // reported as a COM error by the general handler.
                 Object[] vdataIN = (object[])pDataIN;
-                int vReturn = com.GenerarRMT(vdataIN);
-                return vReturn;
+                return com.GenerarRMT(vdataIN);
             }
             catch (System.ServiceModel.FaultException ex)
             {
